@@ -79,7 +79,7 @@ namespace SDN
                 this.Vin_Rep = VinD * this.Vin_Raw + VinE;
                 // Output voltage has a gain only, with no offset term.
                 this.Vout_Rep = VoutD * this.Vout_Raw;
-                this.Iin_Rep = Math.Pow(IinB, 3) * this.Iin_Raw + Math.Pow(IinC, 2) * this.Iin_Raw + IinD * this.Iin_Raw + IinE;
+                this.Iin_Rep = IinB * Math.Pow(this.Iin_Raw, 3) + IinC * Math.Pow(this.Iin_Raw, 2) + IinD * this.Iin_Raw + IinE;
                 this.Iout_Rep = IoutD * this.Iout_Raw + IoutE;
                 return true;
             }

@@ -10,7 +10,50 @@ namespace SDN_CALIBRATION1
 {
     public partial class frmCal : Form
     {
-        
+        private SDN.Calibration sdn = new SDN.Calibration();
+        private UARTI2C.UARTI2c I2C = new UARTI2C.UARTI2c();
+        private string comport;
+        private int mcu;
+        private int eep;
+        private int condNum = 1;
+        private int rdbk;
+        private int value;
+        private bool prmtr2;
+        private bool prmtr3;
+        private bool prmtr4;
+
+        private float vin_constantA, vin_constantB, vin_constantC, vin_constantD, vin_constantE;
+        private float iin_constantA, iin_constantB, iin_constantC, iin_constantD, iin_constantE;
+        private float vout_constantA, vout_constantB, vout_constantC, vout_constantD, vout_constantE;
+        private float iout_constantA, iout_constantB, iout_constantC, iout_constantD, iout_constantE;
+
+        private double Vin_Read, Iin_Read, Vout_Read, Iout_Read;
+        private double Vin_Actual, Iin_Actual, Vout_Actual, Iout_Actual;
+        private double Vin_PER_ERROR, Iin_PER_ERROR, Vout_PER_ERROR, Iout_PER_ERROR;
+
+        // The accuracy log (8 conditions of 17 lines), one condition's lines, and the calibration log.
+        private string[] saveMessage = new string[136];
+        private string[] shortMessage = new string[17];
+        private string[] longMessage = new string[47];
+
+        public frmCal()
+        {
+            InitializeComponent();
+            cmbPort.Items.AddRange(SerialPort.GetPortNames());
+        }
+
+        private void TraceLogs(string message)
+        {
+            lstTrace.Items.Add(message);
+        }
+
+        private void btnCal_Click(object sender, EventArgs e)
+        {
+            pnlMain.Hide();
+            pnlAcc.Hide();
+            pnlCal.Show();
+        }
+
         /// <summary>
         /// The same button toggles between two states, and its caption decides which branch runs.
         /// With the caption "OK", the addresses are checked and stored in sdn, and the calibration
@@ -39,10 +82,8 @@ namespace SDN_CALIBRATION1
                     catch (Exception ex)
                     {
                         TraceLogs($"{DateTime.Now.ToLongTimeString()} {ex.Message}");
-                        // After a failed probe the combo box field becomes null, so the comport
-                        // assignment further down throws. That catch shows the integer-address
-                        // message, even though the real problem is the port.
-                        cmbPort = null;
+                        // A failed probe leaves the form as it was, so another port can be chosen.
+                        return;
 
 
                     }
@@ -748,6 +789,30 @@ namespace SDN_CALIBRATION1
                 IoutRaw1.Text = Convert.ToString(SDN.Calibration.Iout_raw[0]);
                 Iout2.Text = Convert.ToString(SDN.Calibration.Iout_actual[1]);
                 IoutRaw2.Text = Convert.ToString(SDN.Calibration.Iout_raw[1]);
+
+                VinCons1.Text = Convert.ToString(vin_constantA);
+                VinCons2.Text = Convert.ToString(vin_constantB);
+                VinCons3.Text = Convert.ToString(vin_constantC);
+                VinCons4.Text = Convert.ToString(vin_constantD);
+                VinCons5.Text = Convert.ToString(vin_constantE);
+
+                IinCons1.Text = Convert.ToString(iin_constantA);
+                IinCons2.Text = Convert.ToString(iin_constantB);
+                IinCons3.Text = Convert.ToString(iin_constantC);
+                IinCons4.Text = Convert.ToString(iin_constantD);
+                IinCons5.Text = Convert.ToString(iin_constantE);
+
+                VoutCons1.Text = Convert.ToString(vout_constantA);
+                VoutCons2.Text = Convert.ToString(vout_constantB);
+                VoutCons3.Text = Convert.ToString(vout_constantC);
+                VoutCons4.Text = Convert.ToString(vout_constantD);
+                VoutCons5.Text = Convert.ToString(vout_constantE);
+
+                IoutCons1.Text = Convert.ToString(iout_constantA);
+                IoutCons2.Text = Convert.ToString(iout_constantB);
+                IoutCons3.Text = Convert.ToString(iout_constantC);
+                IoutCons4.Text = Convert.ToString(iout_constantD);
+                IoutCons5.Text = Convert.ToString(iout_constantE);
                 // Show keeps the form visible. The tail of the log relies on these recorded values
                 // and on the constants boxes.
                 Show();
@@ -1067,6 +1132,8 @@ namespace SDN_CALIBRATION1
                 // functionRetval is not checked, so the raw values are updated even when the
                 // write-read reports failure.
                 sdn.UpdateRawValues(readValues);
+                // Rewind the sample slot so the next calibration point fills its own 8 samples.
+                sdn.UpdatedRaw();
                 return true;
             }
             catch (Exception)

@@ -1,0 +1,19 @@
+# Builds, tests and starts the SDN calibration tool (see README.md).
+APP_TESTS = tests/SDN_CALIBRATION1.Tests
+
+.PHONY: build test run
+
+build:
+	dotnet build src/SDN_CALIBRATION1
+
+build/ptyshim.so: stubs/ptyshim.c
+	mkdir -p build
+	gcc -shared -fPIC -o $@ $< -ldl
+
+test: build/ptyshim.so
+	dotnet build $(APP_TESTS)
+	gcc -shared -fPIC -o $(APP_TESTS)/bin/Debug/net48/libuser32.so stubs/user32.c
+	LD_PRELOAD=$(CURDIR)/build/ptyshim.so xvfb-run -a dotnet test $(APP_TESTS) --no-build
+
+run:
+	stubs/start
