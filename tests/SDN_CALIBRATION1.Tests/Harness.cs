@@ -97,8 +97,17 @@ namespace SDN_CALIBRATION1.Tests
             Form.Show();
         }
 
+        /// <summary>The file name the next save dialog is given.</summary>
+        public string SaveAs;
+
         private void Answer()
         {
+            foreach (Form dialog in Application.OpenForms.Cast<Form>().Where(f => f.GetType().Name == "DialogForm").ToArray())
+            {
+                var controls = dialog.Controls.Cast<Control>().ToList();
+                controls.OfType<ComboBox>().First(c => c.Name == "fileNameComboBox" || c.Text == "").Text = SaveAs;
+                controls.OfType<Button>().First(b => b.Text.Replace("&", "") == "Save").PerformClick();
+            }
             foreach (Form box in Application.OpenForms.Cast<Form>().Where(f => f.GetType().Name == "MessageBoxForm").ToArray())
             {
                 Messages.Add((string)box.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(box));
