@@ -1,10 +1,7 @@
 # Builds, tests and starts the SDN calibration tool (see README.md).
 APP_TESTS = tests/SDN_CALIBRATION1.Tests
 
-.PHONY: build test run
-
-build:
-	dotnet build src/SDN_CALIBRATION1
+.PHONY: test run
 
 build/ptyshim.so: stubs/ptyshim.c
 	mkdir -p build
