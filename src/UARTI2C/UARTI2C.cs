@@ -220,7 +220,7 @@ public bool I2cWriteRead()
 
             bytestosend[7 + _sendbytecount] = chksum;    // checksum data
 
-            Trace.WriteLine("Tx: " + ByteArrayToString(SendBytes).ToString().ToUpper());
+            Trace.WriteLine("Tx: " + ByteArrayToString(SendBytes ?? new byte[0]).ToString().ToUpper());
             // The reply starts with a status byte. 0x01 throws and is retried; any other value is
             // dropped before the data bytes are read.
             serial.Write(bytestosend, 0, (int)(8 + _sendbytecount)); //send data

@@ -25,7 +25,7 @@ while True:
         if replies: os.write(m, replies.pop(0))
 ";
 
-        private static (bool ok, byte[] rx, string[] frames) Transfer(params string[] replies)
+        private static (bool ok, byte[] rx, string[] frames) Transfer(byte[] tx, params string[] replies)
         {
             var log = Path.GetTempFileName();
             var peer = Bench.StartPython(new[] { "-c", Peer, PeerPort, log }.Concat(replies).ToArray());
@@ -36,7 +36,7 @@ while True:
                 i2c.Name = PeerPort;
                 Assert.Equal("", i2c.OpenPort());
                 i2c.SlaveAddress = 194;
-                bool ok = i2c.I2CWriteRead(2, new byte[] { 0, 32 }, 16, out byte[] rx);
+                bool ok = i2c.I2CWriteRead((byte)(tx?.Length ?? 0), tx, 16, out byte[] rx);
                 i2c.ClosePort();
                 return (ok, rx, File.ReadAllLines(log));
             }
@@ -53,7 +53,7 @@ while True:
         public void WriteReadSendsOneFrameAndRetriesAnI2cError()
         {
             var data = string.Concat(Enumerable.Range(1, 16).Select(b => b.ToString("x2")));
-            var (ok, rx, frames) = Transfer("01", "00" + data);
+            var (ok, rx, frames) = Transfer(new byte[] { 0, 32 }, "01", "00" + data);
             Assert.True(ok);
             Assert.Equal(Enumerable.Range(1, 16).Select(b => (byte)b), rx);
             // header, length 5 + 2, command, slave 194, tx count, rx count 16, tx bytes, byte sum
@@ -63,10 +63,18 @@ while True:
         [Fact]
         public void WriteReadGivesUpAfterThreeTimeouts()
         {
-            var (ok, rx, frames) = Transfer();
+            var (ok, rx, frames) = Transfer(new byte[] { 0, 32 });
             Assert.False(ok);
             Assert.Equal(3, frames.Length);
             Assert.Equal(16, rx.Length);
+        }
+
+        [Fact]
+        public void ReadOnlyTransferWithNoSendArraySendsItsFrame()
+        {
+            var (ok, _, frames) = Transfer(null, "00" + new string('0', 32));
+            Assert.True(ok);
+            Assert.Equal(new[] { "1005c1c2000010a8" }, frames);
         }
 
         [Fact]
