@@ -205,7 +205,7 @@ namespace SDN
         #endregion
         /// <summary>
         /// Reads eight samples from the device at Mcu, 10 ms apart. It does not reset raw, so raw
-        /// must be 0 on entry. It returns false only when an exception escapes.
+        /// must be 0 on entry. A failed transfer or sample store ends the pass and returns false.
         /// </summary>
         public bool ConnectI2C()
         {
@@ -223,7 +223,7 @@ namespace SDN
                     byte[] bytesRx = new byte[255];
 
                     bool blnResult = I2C.I2CWriteRead((byte)_bytesToWrite1.Length, _bytesToWrite1, 16, out bytesRx);
-                    UpdateRawValues(bytesRx);
+                    if (!blnResult || !UpdateRawValues(bytesRx)) throw new Exception("I2C read failed");
                     System.Threading.Thread.Sleep(10);
                 }
                 SampleIndex = 0;
@@ -232,6 +232,7 @@ namespace SDN
             }
             catch(Exception e)
             {
+                I2C.ClosePort();
                 return false;
             }
 
@@ -495,7 +496,8 @@ namespace SDN
         /// <summary>
         /// Reads coefficients as 4-byte floats from the device at Eep, not Mcu, each from a
         /// two-byte address 0, n. Only VinD, VinE, VoutD, IinB to IinE, IoutD and IoutE are loaded;
-        /// the other coefficient fields stay 0. Each read is followed by a 100 ms pause.
+        /// the other coefficient fields stay 0. Each read is followed by a 100 ms pause. A failed
+        /// read makes this return false.
         /// </summary>
         public bool SDN_ReadConstants()
         {
@@ -511,13 +513,13 @@ namespace SDN
             {
 
                 byte[] _bytesToWrite;
-                bool blnResult;
+                bool blnResult = true;
                 byte[] bytesRx;
 
                 _bytesToWrite = new byte[2] { 0, 108 };
                 bytesRx = new byte[255];
 
-                blnResult = I2C.I2CWriteRead((byte)_bytesToWrite.Length, _bytesToWrite, 4, out bytesRx);
+                blnResult &= I2C.I2CWriteRead((byte)_bytesToWrite.Length, _bytesToWrite, 4, out bytesRx);
                 // BitConverter uses the host byte order, little-endian on x86 Windows, so the
                 // stored float must be low byte first.
                 this.VinD = BitConverter.ToSingle(bytesRx, 0);
@@ -526,14 +528,14 @@ namespace SDN
                 _bytesToWrite = new byte[2] { 0, 112 };
                 bytesRx = new byte[255];
 
-                blnResult = I2C.I2CWriteRead((byte)_bytesToWrite.Length, _bytesToWrite, 4, out bytesRx);
+                blnResult &= I2C.I2CWriteRead((byte)_bytesToWrite.Length, _bytesToWrite, 4, out bytesRx);
                 this.VinE = BitConverter.ToSingle(bytesRx, 0);
                 System.Threading.Thread.Sleep(100);
 
                 _bytesToWrite = new byte[2] { 0, 140 };
                 bytesRx = new byte[255];
 
-                blnResult = I2C.I2CWriteRead((byte)_bytesToWrite.Length, _bytesToWrite, 4, out bytesRx);
+                blnResult &= I2C.I2CWriteRead((byte)_bytesToWrite.Length, _bytesToWrite, 4, out bytesRx);
                 this.VoutD = BitConverter.ToSingle(bytesRx, 0);
                 System.Threading.Thread.Sleep(100);
 
@@ -541,51 +543,52 @@ namespace SDN
                 _bytesToWrite = new byte[2] { 0, 164 };
                 bytesRx = new byte[255];
 
-                blnResult = I2C.I2CWriteRead((byte)_bytesToWrite.Length, _bytesToWrite, 4, out bytesRx);
+                blnResult &= I2C.I2CWriteRead((byte)_bytesToWrite.Length, _bytesToWrite, 4, out bytesRx);
                 this.IinB = BitConverter.ToSingle(bytesRx, 0);
                 System.Threading.Thread.Sleep(100);
 
                 _bytesToWrite = new byte[2] { 0, 168 };
                 bytesRx = new byte[255];
 
-                blnResult = I2C.I2CWriteRead((byte)_bytesToWrite.Length, _bytesToWrite, 4, out bytesRx);
+                blnResult &= I2C.I2CWriteRead((byte)_bytesToWrite.Length, _bytesToWrite, 4, out bytesRx);
                 this.IinC = BitConverter.ToSingle(bytesRx, 0);
                 System.Threading.Thread.Sleep(100);
 
                 _bytesToWrite = new byte[2] { 0, 172 };
                 bytesRx = new byte[255];
 
-                blnResult = I2C.I2CWriteRead((byte)_bytesToWrite.Length, _bytesToWrite, 4, out bytesRx);
+                blnResult &= I2C.I2CWriteRead((byte)_bytesToWrite.Length, _bytesToWrite, 4, out bytesRx);
                 this.IinD = BitConverter.ToSingle(bytesRx, 0);
                 System.Threading.Thread.Sleep(100);
 
                 _bytesToWrite = new byte[2] { 0, 176 };
                 bytesRx = new byte[255];
 
-                blnResult = I2C.I2CWriteRead((byte)_bytesToWrite.Length, _bytesToWrite, 4, out bytesRx);
+                blnResult &= I2C.I2CWriteRead((byte)_bytesToWrite.Length, _bytesToWrite, 4, out bytesRx);
                 this.IinE = BitConverter.ToSingle(bytesRx, 0);
                 System.Threading.Thread.Sleep(100);
 
                 _bytesToWrite = new byte[2] { 0, 204 };
                 bytesRx = new byte[255];
 
-                blnResult = I2C.I2CWriteRead((byte)_bytesToWrite.Length, _bytesToWrite, 4, out bytesRx);
+                blnResult &= I2C.I2CWriteRead((byte)_bytesToWrite.Length, _bytesToWrite, 4, out bytesRx);
                 this.IoutD = BitConverter.ToSingle(bytesRx, 0);
                 System.Threading.Thread.Sleep(100);
 
                 _bytesToWrite = new byte[2] { 0, 208 };
                 bytesRx = new byte[255];
 
-                blnResult = I2C.I2CWriteRead((byte)_bytesToWrite.Length, _bytesToWrite, 4, out bytesRx);
+                blnResult &= I2C.I2CWriteRead((byte)_bytesToWrite.Length, _bytesToWrite, 4, out bytesRx);
                 this.IoutE = BitConverter.ToSingle(bytesRx, 0);
                 System.Threading.Thread.Sleep(100);
 
                 I2C.ClosePort();
 
-                return true;
+                return blnResult;
             }
             catch (Exception e)
             {
+                I2C.ClosePort();
                 return false;
             }
 
