@@ -208,17 +208,18 @@ namespace SDN_CALIBRATION1
                     // This is disabled so the same condition cannot be recorded twice. Selecting a
                     // condition enables it again.
                     btnAccRead.Enabled = false;
-                    SDN_UpdateReporting();
+                    if (!SDN_UpdateReporting()) throw new Exception("Read failed");
                     Vin_Read = sdn.Vin_Rep;
                     Iin_Read = sdn.Iin_Rep;
                     Vout_Read = sdn.Vout_Rep;
                     Iout_Read = sdn.Iout_Rep;
                     // The error is taken relative to the entered actual value. For example, actual
-                    // 100 and read 99.5 gives 0.5.
-                    this.Vin_PER_ERROR = Math.Abs((double)((Vin_Actual - Vin_Read) / Vin_Actual * 100));
-                    this.Iin_PER_ERROR = Math.Abs((double)((Iin_Actual - Iin_Read) / Iin_Actual * 100));
-                    this.Vout_PER_ERROR = Math.Abs((double)((Vout_Actual - Vout_Read) / Vout_Actual * 100));
-                    this.Iout_PER_ERROR = Math.Abs((double)((Iout_Actual - Iout_Read) / Iout_Actual * 100));
+                    // 100 and read 99.5 gives 0.5. A zero actual (no load) has no relative error,
+                    // so the absolute difference is taken instead.
+                    this.Vin_PER_ERROR = Vin_Actual == 0 ? Math.Abs(Vin_Read) : Math.Abs((double)((Vin_Actual - Vin_Read) / Vin_Actual * 100));
+                    this.Iin_PER_ERROR = Iin_Actual == 0 ? Math.Abs(Iin_Read) : Math.Abs((double)((Iin_Actual - Iin_Read) / Iin_Actual * 100));
+                    this.Vout_PER_ERROR = Vout_Actual == 0 ? Math.Abs(Vout_Read) : Math.Abs((double)((Vout_Actual - Vout_Read) / Vout_Actual * 100));
+                    this.Iout_PER_ERROR = Iout_Actual == 0 ? Math.Abs(Iout_Read) : Math.Abs((double)((Iout_Actual - Iout_Read) / Iout_Actual * 100));
                     updateAccPanel();
                     // Thread.Sleep runs on the UI thread, so the form does not respond while the
                     // readings repeat.
@@ -226,13 +227,14 @@ namespace SDN_CALIBRATION1
                 }
                 TraceLogs("Read successful");
                 // This runs only after every pass succeeds, so a failed read leaves saveMessage
-                // and "value" unchanged.
+                // and "value" unchanged, and the condition can be read again.
                 recordData();
                 MessageBox.Show("Proceed next condition", "Accuracy checking");
             }
             catch (Exception x)
             {
                 TraceLogs(x.Message);
+                btnAccRead.Enabled = true;
                 MessageBox.Show(x.Message);
             }
         }

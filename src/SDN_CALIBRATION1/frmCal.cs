@@ -93,8 +93,8 @@ namespace SDN_CALIBRATION1
 
                         try
                         {
-                            // Both boxes must parse as int. An empty box throws here, and the
-                            // later address settings are skipped.
+                            // Both boxes must parse as int. An empty box throws here, the later
+                            // address settings are skipped and the addresses are cleared.
                             mcu = Convert.ToInt32(mcutext.Text);
                             eep = Convert.ToInt32(eepText.Text);
 
@@ -124,11 +124,11 @@ namespace SDN_CALIBRATION1
                             MessageBox.Show("Slave Addresses must be an Integer type", ex.Message);
                             eepText.Clear();
                             mcutext.Clear();
+                            mcu = 0;
+                            eep = 0;
                         }
 
-                        // The groups unlock if either address is nonzero. mcu and eep keep the
-                        // values from any earlier successful OK, so a failed parse can still pass
-                        // this check.
+                        // The groups unlock if either address is nonzero.
                         if (mcu != 0 || eep != 0)
                         {
 
@@ -180,17 +180,27 @@ namespace SDN_CALIBRATION1
 
         }
 
+        /// <summary>
+        /// Takes a point's actual value from its box; an empty or non-numeric box is refused.
+        /// </summary>
+        private bool ReadActual(TextBox box, out double actual)
+        {
+            if (double.TryParse(box.Text, out actual))
+                return true;
+            MessageBox.Show("Input actual values");
+            return false;
+        }
+
         private void btnVinpt1_Click(object sender, EventArgs e)
         {
             // The raw value is read and stored even when the connection fails. The actual value
-            // and the follow-up prompts run only when res is true.
+            // and the follow-up prompts run only when res is true and the actual value parses.
             bool res = sdn.ConnectI2C();
             SDN.Calibration.Vin_raw[0] = sdn.Vin1Cal();
             sdn.UpdatedRaw();
 
-            if (res)
+            if (res && ReadActual(VinCal1, out SDN.Calibration.Vin_actual[0]))
             {
-                SDN.Calibration.Vin_actual[0] = Convert.ToDouble(VinCal1.Text);
 
 
                 DialogResult dlgresult;
@@ -241,20 +251,16 @@ namespace SDN_CALIBRATION1
             SDN.Calibration.Vin_raw[1] = sdn.Vin2Cal();
             sdn.UpdatedRaw();
 
-            if (res)
+            if (res && ReadActual(VinCal2, out SDN.Calibration.Vin_actual[1]))
             {
-                SDN.Calibration.Vin_actual[1] = Convert.ToDouble(VinCal2.Text);
 
                 DialogResult dlgresult;
 
                 dlgresult = MessageBox.Show("Raw and Actual values are acceptable " +
                     "\n Get Constant Values", "Vin Calibration", MessageBoxButtons.OK);
+                getConsVin.Enabled = true;
+                pt2Vin.Enabled = false;
             }
-
-            // The constants button is enabled even when the connection failed, in which case
-            // Vin_actual[1] keeps whatever it held before.
-            getConsVin.Enabled = true;
-            pt2Vin.Enabled = false;
 
 
         }
@@ -335,9 +341,8 @@ namespace SDN_CALIBRATION1
             sdn.UpdatedRaw();
 
        
-            if (res)
+            if (res && ReadActual(IinCal1, out SDN.Calibration.Iin_actual[0]))
             {
-                SDN.Calibration.Iin_actual[0] = Convert.ToDouble(IinCal1.Text);
 
                 DialogResult dlgresult;
                 dlgresult = MessageBox.Show("Raw and Actual values are acceptable " +
@@ -384,9 +389,8 @@ namespace SDN_CALIBRATION1
             sdn.UpdatedRaw();
 
        
-            if (res)
+            if (res && ReadActual(IinCal2, out SDN.Calibration.Iin_actual[1]))
             {
-                SDN.Calibration.Iin_actual[1] = Convert.ToDouble(IinCal2.Text);
 
                 DialogResult dlgresult;
                 dlgresult = MessageBox.Show("Raw and Actual values are acceptable", "Iin Calibration",MessageBoxButtons.OK);
@@ -431,9 +435,8 @@ namespace SDN_CALIBRATION1
             SDN.Calibration.Iin_raw[2] = sdn.Iin3Cal();
             sdn.UpdatedRaw();
        
-            if (res)
+            if (res && ReadActual(IinCal3, out SDN.Calibration.Iin_actual[2]))
             {
-                SDN.Calibration.Iin_actual[2] = Convert.ToDouble(IinCal3.Text);
 
                 DialogResult dlgresult;
                 dlgresult = MessageBox.Show("Raw and Actual values are acceptable", "Iin Calibration",MessageBoxButtons.OK);
@@ -454,8 +457,8 @@ namespace SDN_CALIBRATION1
                         else if (dlgresult == DialogResult.No)
                         {
                             prmtr4 = false;
-                            pt3Iin.Enabled = false;
-                            MessageBox.Show("Third Parameter was not set");
+                            pt4Iin.Enabled = false;
+                            MessageBox.Show("Fourth Parameter was not set");
                         }
                         else
                         {
@@ -477,19 +480,16 @@ namespace SDN_CALIBRATION1
             SDN.Calibration.Iin_raw[3] = sdn.Iin4Cal();
             sdn.UpdatedRaw();
 
-            if (res)
+            if (res && ReadActual(IinCal4, out SDN.Calibration.Iin_actual[3]))
             {
-                SDN.Calibration.Iin_actual[3] = Convert.ToDouble(IinCal4.Text);
 
                 DialogResult dlgresult;
 
                 dlgresult = MessageBox.Show("Raw and Actual values are acceptable " +
                     "\n Get Constant Values", "Iin Calibration", MessageBoxButtons.OK);
-                
+                getConsIin.Enabled = true;
+                pt4Iin.Enabled = false;
             }
-
-            getConsIin.Enabled = true;
-            pt4Iin.Enabled = false;
 
 
         }
@@ -560,19 +560,16 @@ namespace SDN_CALIBRATION1
             SDN.Calibration.Vout_raw[0] = sdn.Vout1Cal();
             sdn.UpdatedRaw();
 
-            if (res)
+            if (res && ReadActual(VoutCal1, out SDN.Calibration.Vout_actual[0]))
             {
-                SDN.Calibration.Vout_actual[0] = Convert.ToDouble(VoutCal1.Text);
 
                 DialogResult dlgresult;
 
                 dlgresult = MessageBox.Show("Raw and Actual values are acceptable " +
                     "\n Get Constant Values", "Vout Calibration", MessageBoxButtons.OK);
-
+                getConsVout.Enabled = true;
+                btnVoutpt1.Enabled = false;
             }
-
-            getConsVout.Enabled = true;
-            btnVoutpt1.Enabled = false;
         }
 
         private void getConsVout_Click(object sender, EventArgs e)
@@ -651,10 +648,8 @@ namespace SDN_CALIBRATION1
             SDN.Calibration.Iout_raw[0] = sdn.Iout1Cal();
             sdn.UpdatedRaw();
 
-            if (res)
+            if (res && ReadActual(IoutCal1, out SDN.Calibration.Iout_actual[0]))
             {
-                
-                SDN.Calibration.Iout_actual[0] = Convert.ToDouble(IoutCal1.Text);
 
                 DialogResult dlgresult;
                 dlgresult = MessageBox.Show("Raw and Actual values are acceptable",
@@ -699,19 +694,15 @@ namespace SDN_CALIBRATION1
             SDN.Calibration.Iout_raw[1] = sdn.Iout2Cal();
             sdn.UpdatedRaw();
 
-            if (res)
+            if (res && ReadActual(IoutCal2, out SDN.Calibration.Iout_actual[1]))
             {
-                SDN.Calibration.Iout_actual[1] = Convert.ToDouble(IoutCal2.Text);
 
                 DialogResult dlgresult;
                 dlgresult = MessageBox.Show("Raw and Actual values are acceptable " +
                     "\n Get Constant Values", "Iout Calibration", MessageBoxButtons.OK);
-
+                getConsIout.Enabled = true;
+                pt2Iout.Enabled = false;
             }
-
-
-            getConsIout.Enabled = true;
-            pt2Iout.Enabled = false;
 
 
 
@@ -1078,39 +1069,50 @@ namespace SDN_CALIBRATION1
             // clicked again but does not keep the form responsive.
             readValues.Enabled = false;
 
-            SDN_UpdateReporting();
-            Vin_Read = sdn.Vin_Rep;
-            Iin_Read = sdn.Iin_Rep;
-            Vout_Read = sdn.Vout_Rep;
-            Iout_Read = sdn.Iout_Rep;
+            if (SDN_UpdateReporting())
+            {
+                Vin_Read = sdn.Vin_Rep;
+                Iin_Read = sdn.Iin_Rep;
+                Vout_Read = sdn.Vout_Rep;
+                Iout_Read = sdn.Iout_Rep;
 
-            updatePanel();
+                updatePanel();
+            }
+            else
+            {
+                // A failed read shows no readings rather than old ones.
+                Vin_rep.Clear();
+                Iin_rep.Clear();
+                Vout_rep.Clear();
+                Iout_rep.Clear();
+            }
             readValues.Enabled = true;
         }
 
         /// <summary>
         /// Constants are read first because ComputeReporting turns the raw values into readings
-        /// using them. The port is opened on the stored comport and addressed at mcu.
+        /// using them. The port is opened on the stored comport and addressed at mcu. A failed
+        /// read is traced and returns false.
         /// </summary>
         private bool SDN_UpdateReporting()
         {
             try
             {
 
-                sdn.SDN_ReadConstants();
+                if (!sdn.SDN_ReadConstants()) throw new Exception("EEPROM read failed");
                 I2C.Name = comport;
                 I2C.OpenPort();
                 I2C.SlaveAddress = (byte)mcu;
-                SDN_ReadRaw();
-                // Any exception before this point skips ClosePort, so the port can stay open. The
-                // caller also ignores the false return and shows the previous _Rep values.
+                bool read = SDN_ReadRaw();
                 I2C.ClosePort();
+                if (!read) throw new Exception("MCU read failed");
                 sdn.ComputeReporting();
                 return true;
             }
-            catch (Exception)
+            catch (Exception ex)
             {
 
+                TraceLogs($"{DateTime.Now.ToLongTimeString()} {ex.Message}");
                 return false;
             }
 
@@ -1129,8 +1131,8 @@ namespace SDN_CALIBRATION1
                 readValues = new byte[255];
                 functionRetval = I2C.I2CWriteRead((byte)cmdArray.Length, cmdArray, 16, out readValues);
 
-                // functionRetval is not checked, so the raw values are updated even when the
-                // write-read reports failure.
+                // A failed write-read leaves the raw values as they were.
+                if (!functionRetval) return false;
                 sdn.UpdateRawValues(readValues);
                 // Rewind the sample slot so the next calibration point fills its own 8 samples.
                 sdn.UpdatedRaw();

@@ -11,10 +11,15 @@ namespace SDN_CALIBRATION1.Tests
     {
         private static readonly string[] Conditions = Enumerable.Range(1, 8).Select(i => "cond" + i).ToArray();
 
-        private static Session Open(string preset)
+        /// <summary>Preset, then the MCU address (the stand-in answers at 194 and 172), OK, Accuracy.</summary>
+        private static Session Open(string preset, string mcu = "194")
         {
             var s = new Session();
-            s.Connect(preset);
+            s.Click(preset);
+            s.Type("mcutext", mcu);
+            s.Type("eepText", "172");
+            s.Get<ComboBox>("cmbPort").SelectedItem = Bench.Port;
+            s.Click("btnOK");
             s.Click("btnAccuracy");
             Assert.True(s.Get<Panel>("pnlAcc").Visible);
             Assert.False(s.Get<Panel>("pnlMain").Visible);
@@ -44,7 +49,8 @@ namespace SDN_CALIBRATION1.Tests
                 Assert.Equal("Input actual values", s.Messages.Last());
                 Assert.Equal(new[] { "85", "0" }, new[] { s.Text("setVin"), s.Text("setLoad") });
                 Assert.Equal(new[] { false, true, true, true, true, true, true, true }, Enabled(s));
-                Actuals(s, "12.6", "26", "12", "10.2");
+                // No load: the output current's error is its absolute difference, not a division by 0.
+                Actuals(s, "12.6", "26", "12", "0");
                 s.Click("btnAccRead");
                 Assert.Equal("Proceed next condition", s.Messages.Last());
                 Assert.Equal(2, s.Trace.Count(l => l == "Static Delay [200]"));
@@ -57,7 +63,8 @@ namespace SDN_CALIBRATION1.Tests
                 Assert.Equal(Math.Abs((12.6 - read) / 12.6 * 100), double.Parse(log[4].Split(',')[1]), 6);
                 Assert.Equal(new[] { "Iin_COND1_ACT,26", "Iin_COND1_READ," + s.Text("accIinRead"), "Iin_COND1_RAW,2100" }, log.Skip(5).Take(3));
                 Assert.Equal(new[] { "Vout_COND1_ACT,12", "Vout_COND1_READ," + s.Text("accVoutRead"), "Vout_COND1_RAW,2400" }, log.Skip(9).Take(3));
-                Assert.Equal(new[] { "Iout_COND1_ACT,10.2", "Iout_COND1_READ," + s.Text("accIoutRead"), "Iout_COND1_RAW,800" }, log.Skip(13).Take(3));
+                Assert.Equal(new[] { "Iout_COND1_ACT,0", "Iout_COND1_READ," + s.Text("accIoutRead"), "Iout_COND1_RAW,800",
+                    "Iout_COND1_ACCURACY," + s.Text("accIoutRead") }, log.Skip(13).Take(4));
 
                 Choose(s, 2);
                 Assert.Equal(new[] { "111", "1.43" }, new[] { s.Text("setVin"), s.Text("setLoad") });
@@ -114,7 +121,7 @@ namespace SDN_CALIBRATION1.Tests
         }
 
         [Fact]
-        public void NonNumericActualValueIsReportedAndNothingRecorded()
+        public void NonNumericActualValueOrFailedReadIsReportedAndNothingRecorded()
         {
             using (var s = Open("radioButton1"))
             {
@@ -123,6 +130,17 @@ namespace SDN_CALIBRATION1.Tests
                 s.Click("btnAccRead");
                 Assert.Equal(s.Trace.Last(), s.Messages.Last());
                 Assert.NotEqual("Proceed next condition", s.Messages.Last());
+                Assert.All(s.Get<string[]>("saveMessage"), Assert.Null);
+                Assert.True(s.Get<Control>("btnAccRead").Enabled);
+            }
+            using (var s = Open("radioButton1", "150"))
+            {
+                Choose(s, 1);
+                Actuals(s, "12.6", "26", "12", "10.2");
+                s.Click("btnAccRead");
+                Assert.Equal("Read failed", s.Messages.Last());
+                Assert.EndsWith("MCU read failed", s.Trace[s.Trace.Length - 2]);
+                Assert.Equal("", s.Text("accVinRead"));
                 Assert.All(s.Get<string[]>("saveMessage"), Assert.Null);
                 Assert.True(s.Get<Control>("btnAccRead").Enabled);
             }

@@ -24,6 +24,10 @@ namespace SDN_CALIBRATION1.Tests
             var s = new Session();
             s.Connect();
             s.Click("btnCal");
+            // An empty actual value is refused and the point is not taken.
+            s.Click("btnVinpt1");
+            Assert.Equal("Input actual values", s.Messages.Last());
+            Assert.False(s.Get<Control>("pt2Vin").Enabled);
             void Point(string box, string actual, string button, int vin, int iin, int vout, int iout)
             {
                 bench.Set(vin, iin, vout, iout);

@@ -115,8 +115,13 @@ namespace SDN_CALIBRATION1.Tests
         [Fact]
         public void ReadValuesReportsFromRawWordsAndCoefficients()
         {
+            var reports = new[] { "Vin_rep", "Iin_rep", "Vout_rep", "Iout_rep" };
             using (var s = new Session())
             {
+                // Before any OK there is no port: no readings are shown.
+                s.Click("readValues");
+                Assert.All(reports, n => Assert.Equal("", s.Text(n)));
+                Assert.Single(s.Trace);
                 s.Connect();
                 s.Click("readValues");
                 // Bench words 1200, 2100, 2400, 800.
@@ -125,6 +130,15 @@ namespace SDN_CALIBRATION1.Tests
                 Assert.Equal(0.005 * 2400, Number(s, "Vout_rep"), 4);
                 Assert.Equal(0.0125 * 800 + 0.1, Number(s, "Iout_rep"), 4);
                 Assert.True(s.Get<Control>("readValues").Enabled);
+
+                // No MCU at 150: the failed read is traced, the raw words are kept, no readings are shown.
+                s.Click("btnOK");
+                s.Type("mcutext", "150");
+                s.Click("btnOK");
+                s.Click("readValues");
+                Assert.EndsWith("MCU read failed", s.Trace.Last());
+                Assert.Equal(1200, s.Get<SDN.Calibration>("sdn").Vin_Raw);
+                Assert.All(reports, n => Assert.Equal("", s.Text(n)));
             }
         }
 
