@@ -190,7 +190,7 @@ public bool I2cWriteRead()
             // try.
             Thread.Sleep(5);
             byte chksum = 0;
-            byte[] bytestosend = new byte[(int)(8 + _sendbytecount)];
+            byte[] bytestosend = new byte[8 + _sendbytecount];
 
             // Flush buffer
             serial.DiscardInBuffer();
@@ -203,7 +203,7 @@ public bool I2cWriteRead()
             bytestosend[3] = _slaveAddress;        // chip address       
             bytestosend[4] = _sendbytecount;        // tx data lengt
             // The rx count goes high byte first: 16 becomes 0x00, 0x10.
-            bytestosend[5] = (byte)((int)_receivebytecount >> 8);   // rx data length
+            bytestosend[5] = (byte)(_receivebytecount >> 8);   // rx data length
             bytestosend[6] = (byte)_receivebytecount;   // rx data length
 
             for (int i = 0; i < _sendbytecount; i++)
@@ -215,15 +215,15 @@ public bool I2cWriteRead()
             // here and adds nothing.
             for (int i = 0; i < (8 + _sendbytecount); i++)
             {
-                chksum += (byte)(bytestosend[i] & 0xff);
+                chksum += bytestosend[i];
             }
 
             bytestosend[7 + _sendbytecount] = chksum;    // checksum data
 
-            Trace.WriteLine("Tx: " + ByteArrayToString(SendBytes ?? new byte[0]).ToString().ToUpper());
+            Trace.WriteLine("Tx: " + ByteArrayToString(SendBytes ?? new byte[0]).ToUpper());
             // The reply starts with a status byte. 0x01 throws and is retried; any other value is
             // dropped before the data bytes are read.
-            serial.Write(bytestosend, 0, (int)(8 + _sendbytecount)); //send data
+            serial.Write(bytestosend, 0, 8 + _sendbytecount); //send data
 
             //step 1 check if i2c read error
             if (serial.ReadByte() == 0x01) throw new Exception("I2C Read Error.");
@@ -234,7 +234,7 @@ public bool I2cWriteRead()
             }
 
             //For debug logging
-            Trace.WriteLine("Rx: " + ByteArrayToString(_bytesreceived).ToString().ToUpper());
+            Trace.WriteLine("Rx: " + ByteArrayToString(_bytesreceived).ToUpper());
 
             return true;
         }
@@ -288,8 +288,7 @@ public bool I2cWriteRead(byte sendbytecount, byte[] sendbytes, int receivebyteco
     SendByteCount = sendbytecount;
     SendBytes = sendbytes;
     ReceiveByteCount = receivebytecount;
-    bool returnValue = I2cWriteRead();
-    return returnValue;
+    return I2cWriteRead();
 }
 
 /// <summary>
