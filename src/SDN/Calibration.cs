@@ -219,10 +219,10 @@ namespace SDN
                 {
                     // Two-byte address 0, 32. The 16-byte reply carries the five words that
                     // UpdateRawValues decodes.
-                    byte[] _bytesToWrite1 = new byte[2] { 0, 32 };
+                    byte[] _bytesToWrite = new byte[2] { 0, 32 };
                     byte[] bytesRx = new byte[255];
 
-                    bool blnResult = I2C.I2CWriteRead((byte)_bytesToWrite1.Length, _bytesToWrite1, 16, out bytesRx);
+                    bool blnResult = I2C.I2CWriteRead((byte)_bytesToWrite.Length, _bytesToWrite, 16, out bytesRx);
                     if (!blnResult || !UpdateRawValues(bytesRx)) throw new Exception("I2C read failed");
                     System.Threading.Thread.Sleep(10);
                 }
@@ -254,17 +254,16 @@ namespace SDN
         {
             try
             {
-                int[] numArray = new int[8];
-                numArray[0] = this.rawbytesVin[0];
-                numArray[1] = this.rawbytesVin[1];
-                numArray[2] = this.rawbytesVin[2];
-                numArray[3] = this.rawbytesVin[3];
-                numArray[4] = this.rawbytesVin[4];
-                numArray[5] = this.rawbytesVin[5];
-                numArray[6] = this.rawbytesVin[6];
-                numArray[7] = this.rawbytesVin[7];
-                double num = (double)this.CalculateMA(numArray);
-                return num;
+                int[] samples = new int[8];
+                samples[0] = this.rawbytesVin[0];
+                samples[1] = this.rawbytesVin[1];
+                samples[2] = this.rawbytesVin[2];
+                samples[3] = this.rawbytesVin[3];
+                samples[4] = this.rawbytesVin[4];
+                samples[5] = this.rawbytesVin[5];
+                samples[6] = this.rawbytesVin[6];
+                samples[7] = this.rawbytesVin[7];
+                return this.CalculateMA(samples);
             }
             catch (Exception ex)
             {
@@ -276,17 +275,16 @@ namespace SDN
         {
             try
             {
-                int[] numArray = new int[8];
-                numArray[0] = this.rawbytesVin[0];
-                numArray[1] = this.rawbytesVin[1];
-                numArray[2] = this.rawbytesVin[2];
-                numArray[3] = this.rawbytesVin[3];
-                numArray[4] = this.rawbytesVin[4];
-                numArray[5] = this.rawbytesVin[5];
-                numArray[6] = this.rawbytesVin[6];
-                numArray[7] = this.rawbytesVin[7];
-                double num = (double)this.CalculateMA(numArray);
-                return num;
+                int[] samples = new int[8];
+                samples[0] = this.rawbytesVin[0];
+                samples[1] = this.rawbytesVin[1];
+                samples[2] = this.rawbytesVin[2];
+                samples[3] = this.rawbytesVin[3];
+                samples[4] = this.rawbytesVin[4];
+                samples[5] = this.rawbytesVin[5];
+                samples[6] = this.rawbytesVin[6];
+                samples[7] = this.rawbytesVin[7];
+                return this.CalculateMA(samples);
             }
             catch(Exception ex)
             {
@@ -302,17 +300,16 @@ namespace SDN
         {
             try
             {
-                int[] numArray = new int[8];
-                numArray[0] = this.rawbytesIin[0];
-                numArray[1] = this.rawbytesIin[1];
-                numArray[2] = this.rawbytesIin[2];
-                numArray[3] = this.rawbytesIin[3];
-                numArray[4] = this.rawbytesIin[4];
-                numArray[5] = this.rawbytesIin[5];
-                numArray[6] = this.rawbytesIin[6];
-                numArray[7] = this.rawbytesIin[7];
-                double num = (double)this.CalculateMA(numArray);
-                return num;
+                int[] samples = new int[8];
+                samples[0] = this.rawbytesIin[0];
+                samples[1] = this.rawbytesIin[1];
+                samples[2] = this.rawbytesIin[2];
+                samples[3] = this.rawbytesIin[3];
+                samples[4] = this.rawbytesIin[4];
+                samples[5] = this.rawbytesIin[5];
+                samples[6] = this.rawbytesIin[6];
+                samples[7] = this.rawbytesIin[7];
+                return this.CalculateMA(samples);
             }
             catch(Exception ex)
             {
@@ -324,17 +321,16 @@ namespace SDN
         {
             try
             {
-                int[] numArray = new int[8];
-                numArray[0] = this.rawbytesIin[0];
-                numArray[1] = this.rawbytesIin[1];
-                numArray[2] = this.rawbytesIin[2];
-                numArray[3] = this.rawbytesIin[3];
-                numArray[4] = this.rawbytesIin[4];
-                numArray[5] = this.rawbytesIin[5];
-                numArray[6] = this.rawbytesIin[6];
-                numArray[7] = this.rawbytesIin[7];
-                double num = (double)this.CalculateMA(numArray);
-                return num;
+                int[] samples = new int[8];
+                samples[0] = this.rawbytesIin[0];
+                samples[1] = this.rawbytesIin[1];
+                samples[2] = this.rawbytesIin[2];
+                samples[3] = this.rawbytesIin[3];
+                samples[4] = this.rawbytesIin[4];
+                samples[5] = this.rawbytesIin[5];
+                samples[6] = this.rawbytesIin[6];
+                samples[7] = this.rawbytesIin[7];
+                return this.CalculateMA(samples);
             }
             catch(Exception ex)
             {
@@ -346,17 +342,16 @@ namespace SDN
         {
             try
             {
-                int[] numArray = new int[8];
-                numArray[0] = this.rawbytesIin[0];
-                numArray[1] = this.rawbytesIin[1];
-                numArray[2] = this.rawbytesIin[2];
-                numArray[3] = this.rawbytesIin[3];
-                numArray[4] = this.rawbytesIin[4];
-                numArray[5] = this.rawbytesIin[5];
-                numArray[6] = this.rawbytesIin[6];
-                numArray[7] = this.rawbytesIin[7];
-                double num = (double)this.CalculateMA(numArray);
-                return num;
+                int[] samples = new int[8];
+                samples[0] = this.rawbytesIin[0];
+                samples[1] = this.rawbytesIin[1];
+                samples[2] = this.rawbytesIin[2];
+                samples[3] = this.rawbytesIin[3];
+                samples[4] = this.rawbytesIin[4];
+                samples[5] = this.rawbytesIin[5];
+                samples[6] = this.rawbytesIin[6];
+                samples[7] = this.rawbytesIin[7];
+                return this.CalculateMA(samples);
             }
             catch(Exception ex)
             {
@@ -368,17 +363,16 @@ namespace SDN
         {
             try
             {
-                int[] numArray = new int[8];
-                numArray[0] = this.rawbytesIin[0];
-                numArray[1] = this.rawbytesIin[1];
-                numArray[2] = this.rawbytesIin[2];
-                numArray[3] = this.rawbytesIin[3];
-                numArray[4] = this.rawbytesIin[4];
-                numArray[5] = this.rawbytesIin[5];
-                numArray[6] = this.rawbytesIin[6];
-                numArray[7] = this.rawbytesIin[7];
-                double num = (double)this.CalculateMA(numArray);
-                return num;
+                int[] samples = new int[8];
+                samples[0] = this.rawbytesIin[0];
+                samples[1] = this.rawbytesIin[1];
+                samples[2] = this.rawbytesIin[2];
+                samples[3] = this.rawbytesIin[3];
+                samples[4] = this.rawbytesIin[4];
+                samples[5] = this.rawbytesIin[5];
+                samples[6] = this.rawbytesIin[6];
+                samples[7] = this.rawbytesIin[7];
+                return this.CalculateMA(samples);
             }
             catch(Exception ex)
             {
@@ -393,17 +387,16 @@ namespace SDN
         {
             try
             {
-                int[] numArray = new int[8];
-                numArray[0] = this.rawbytesIout[0];
-                numArray[1] = this.rawbytesIout[1];
-                numArray[2] = this.rawbytesIout[2];
-                numArray[3] = this.rawbytesIout[3];
-                numArray[4] = this.rawbytesIout[4];
-                numArray[5] = this.rawbytesIout[5];
-                numArray[6] = this.rawbytesIout[6];
-                numArray[7] = this.rawbytesIout[7];
-                double num = (double)this.CalculateMA(numArray);
-                return num;
+                int[] samples = new int[8];
+                samples[0] = this.rawbytesIout[0];
+                samples[1] = this.rawbytesIout[1];
+                samples[2] = this.rawbytesIout[2];
+                samples[3] = this.rawbytesIout[3];
+                samples[4] = this.rawbytesIout[4];
+                samples[5] = this.rawbytesIout[5];
+                samples[6] = this.rawbytesIout[6];
+                samples[7] = this.rawbytesIout[7];
+                return this.CalculateMA(samples);
             }
             catch(Exception ex)
             {
@@ -415,17 +408,16 @@ namespace SDN
         {
             try
             {
-                int[] numArray = new int[8];
-                numArray[0] = this.rawbytesIout[0];
-                numArray[1] = this.rawbytesIout[1];
-                numArray[2] = this.rawbytesIout[2];
-                numArray[3] = this.rawbytesIout[3];
-                numArray[4] = this.rawbytesIout[4];
-                numArray[5] = this.rawbytesIout[5];
-                numArray[6] = this.rawbytesIout[6];
-                numArray[7] = this.rawbytesIout[7];
-                double num = (double)this.CalculateMA(numArray);
-                return num;
+                int[] samples = new int[8];
+                samples[0] = this.rawbytesIout[0];
+                samples[1] = this.rawbytesIout[1];
+                samples[2] = this.rawbytesIout[2];
+                samples[3] = this.rawbytesIout[3];
+                samples[4] = this.rawbytesIout[4];
+                samples[5] = this.rawbytesIout[5];
+                samples[6] = this.rawbytesIout[6];
+                samples[7] = this.rawbytesIout[7];
+                return this.CalculateMA(samples);
             }
             catch(Exception ex)
             {
@@ -437,17 +429,16 @@ namespace SDN
         {
             try
             {
-                int[] numArray = new int[8];
-                numArray[0] = this.rawbytesVout[0];
-                numArray[1] = this.rawbytesVout[1];
-                numArray[2] = this.rawbytesVout[2];
-                numArray[3] = this.rawbytesVout[3];
-                numArray[4] = this.rawbytesVout[4];
-                numArray[5] = this.rawbytesVout[5];
-                numArray[6] = this.rawbytesVout[6];
-                numArray[7] = this.rawbytesVout[7];
-                double num = (double)this.CalculateMA(numArray);
-                return num;
+                int[] samples = new int[8];
+                samples[0] = this.rawbytesVout[0];
+                samples[1] = this.rawbytesVout[1];
+                samples[2] = this.rawbytesVout[2];
+                samples[3] = this.rawbytesVout[3];
+                samples[4] = this.rawbytesVout[4];
+                samples[5] = this.rawbytesVout[5];
+                samples[6] = this.rawbytesVout[6];
+                samples[7] = this.rawbytesVout[7];
+                return this.CalculateMA(samples);
             }
             catch(Exception ex)
             {
@@ -507,7 +498,7 @@ namespace SDN
             I2C.Name = comport;
             I2C.OpenPort();
           
-            I2C.SlaveAddress = (byte)(Eep);
+            I2C.SlaveAddress = (byte)Eep;
 
             try
             {
