@@ -216,10 +216,10 @@ namespace SDN_CALIBRATION1
                     // The error is taken relative to the entered actual value. For example, actual
                     // 100 and read 99.5 gives 0.5. A zero actual (no load) has no relative error,
                     // so the absolute difference is taken instead.
-                    this.Vin_PER_ERROR = Vin_Actual == 0 ? Math.Abs(Vin_Read) : Math.Abs((double)((Vin_Actual - Vin_Read) / Vin_Actual * 100));
-                    this.Iin_PER_ERROR = Iin_Actual == 0 ? Math.Abs(Iin_Read) : Math.Abs((double)((Iin_Actual - Iin_Read) / Iin_Actual * 100));
-                    this.Vout_PER_ERROR = Vout_Actual == 0 ? Math.Abs(Vout_Read) : Math.Abs((double)((Vout_Actual - Vout_Read) / Vout_Actual * 100));
-                    this.Iout_PER_ERROR = Iout_Actual == 0 ? Math.Abs(Iout_Read) : Math.Abs((double)((Iout_Actual - Iout_Read) / Iout_Actual * 100));
+                    this.Vin_PER_ERROR = Vin_Actual == 0 ? Math.Abs(Vin_Read) : Math.Abs((Vin_Actual - Vin_Read) / Vin_Actual * 100);
+                    this.Iin_PER_ERROR = Iin_Actual == 0 ? Math.Abs(Iin_Read) : Math.Abs((Iin_Actual - Iin_Read) / Iin_Actual * 100);
+                    this.Vout_PER_ERROR = Vout_Actual == 0 ? Math.Abs(Vout_Read) : Math.Abs((Vout_Actual - Vout_Read) / Vout_Actual * 100);
+                    this.Iout_PER_ERROR = Iout_Actual == 0 ? Math.Abs(Iout_Read) : Math.Abs((Iout_Actual - Iout_Read) / Iout_Actual * 100);
                     updateAccPanel();
                     // Thread.Sleep runs on the UI thread, so the form does not respond while the
                     // readings repeat.

@@ -254,9 +254,7 @@ namespace SDN_CALIBRATION1
             if (res && ReadActual(VinCal2, out SDN.Calibration.Vin_actual[1]))
             {
 
-                DialogResult dlgresult;
-
-                dlgresult = MessageBox.Show("Raw and Actual values are acceptable " +
+                MessageBox.Show("Raw and Actual values are acceptable " +
                     "\n Get Constant Values", "Vin Calibration", MessageBoxButtons.OK);
                 getConsVin.Enabled = true;
                 pt2Vin.Enabled = false;
@@ -301,16 +299,14 @@ namespace SDN_CALIBRATION1
                 // The device-side values are cleared before the points are loaded, so that no
                 // earlier parameter's points go into this fit.
                 sdn.ClearValues();
-                int res = 0;
-
-                res = sdn.SetPrm(SDN.Parameter.V_IN);
+                sdn.SetPrm(SDN.Parameter.V_IN);
                 // The last argument is the one-based point number, so the two calibration points
                 // go in as 1 and 2.
                 sdn.SetValues(SDN.Parameter.V_IN, raw1, meas1, 1);
                 sdn.SetValues(SDN.Parameter.V_IN, raw2, meas2, 2);
 
 
-                res = sdn.CalcConstant(SDN.Parameter.V_IN);
+                sdn.CalcConstant(SDN.Parameter.V_IN);
 
                 // Constants are read from index 4 down to 0 and stored as A to E, so A is the
                 // index-4 term and E the index-0 term. The same mapping is used for Iin, Vout and
@@ -483,9 +479,7 @@ namespace SDN_CALIBRATION1
             if (res && ReadActual(IinCal4, out SDN.Calibration.Iin_actual[3]))
             {
 
-                DialogResult dlgresult;
-
-                dlgresult = MessageBox.Show("Raw and Actual values are acceptable " +
+                MessageBox.Show("Raw and Actual values are acceptable " +
                     "\n Get Constant Values", "Iin Calibration", MessageBoxButtons.OK);
                 getConsIin.Enabled = true;
                 pt4Iin.Enabled = false;
@@ -535,17 +529,16 @@ namespace SDN_CALIBRATION1
 
         /// <summary>
         /// Four points are loaded as 1 to 4 and then fitted. The result codes from SetPrm and
-        /// CalcConstant are assigned but never checked.
+        /// CalcConstant are not checked.
         /// </summary>
         public void getConstantIin(double meas1, double meas2, double meas3, double meas4, double raw1, double raw2, double raw3, double raw4)
         {
-            int res = 0;
-            res = sdn.SetPrm(SDN.Parameter.I_IN);
+            sdn.SetPrm(SDN.Parameter.I_IN);
             sdn.SetValues(SDN.Parameter.I_IN, raw1, meas1, 1);
             sdn.SetValues(SDN.Parameter.I_IN, raw2, meas2, 2);
             sdn.SetValues(SDN.Parameter.I_IN, raw3, meas3, 3);
             sdn.SetValues(SDN.Parameter.I_IN, raw4, meas4, 4);
-            res = sdn.CalcConstant(SDN.Parameter.I_IN);
+            sdn.CalcConstant(SDN.Parameter.I_IN);
 
             iin_constantA = sdn.GetConstantValues(SDN.Parameter.I_IN, 4);
             iin_constantB = sdn.GetConstantValues(SDN.Parameter.I_IN, 3);
@@ -563,9 +556,7 @@ namespace SDN_CALIBRATION1
             if (res && ReadActual(VoutCal1, out SDN.Calibration.Vout_actual[0]))
             {
 
-                DialogResult dlgresult;
-
-                dlgresult = MessageBox.Show("Raw and Actual values are acceptable " +
+                MessageBox.Show("Raw and Actual values are acceptable " +
                     "\n Get Constant Values", "Vout Calibration", MessageBoxButtons.OK);
                 getConsVout.Enabled = true;
                 btnVoutpt1.Enabled = false;
@@ -605,10 +596,9 @@ namespace SDN_CALIBRATION1
         /// </summary>
         public void getConstantVout(double meas1, double raw1)
         {
-            int res = 0;
-            res = sdn.SetPrm(SDN.Parameter.V_OUT);
+            sdn.SetPrm(SDN.Parameter.V_OUT);
             sdn.SetValues(SDN.Parameter.V_OUT, raw1, meas1, 1);
-            res = sdn.CalcConstant(SDN.Parameter.V_OUT);
+            sdn.CalcConstant(SDN.Parameter.V_OUT);
 
             vout_constantA = sdn.GetConstantValues(SDN.Parameter.V_OUT, 4);
             vout_constantB = sdn.GetConstantValues(SDN.Parameter.V_OUT, 3);
@@ -697,8 +687,7 @@ namespace SDN_CALIBRATION1
             if (res && ReadActual(IoutCal2, out SDN.Calibration.Iout_actual[1]))
             {
 
-                DialogResult dlgresult;
-                dlgresult = MessageBox.Show("Raw and Actual values are acceptable " +
+                MessageBox.Show("Raw and Actual values are acceptable " +
                     "\n Get Constant Values", "Iout Calibration", MessageBoxButtons.OK);
                 getConsIout.Enabled = true;
                 pt2Iout.Enabled = false;
@@ -743,11 +732,10 @@ namespace SDN_CALIBRATION1
 
         public void getConstantIout(double meas1, double meas2, double raw1, double raw2)
         {
-            int res = 0;
-            res = sdn.SetPrm(SDN.Parameter.I_OUT);
+            sdn.SetPrm(SDN.Parameter.I_OUT);
             sdn.SetValues(SDN.Parameter.I_OUT, raw1, meas1, 1);
             sdn.SetValues(SDN.Parameter.I_OUT, raw2, meas2, 2);
-            res = sdn.CalcConstant(SDN.Parameter.I_OUT);
+            sdn.CalcConstant(SDN.Parameter.I_OUT);
 
             iout_constantA = sdn.GetConstantValues(SDN.Parameter.I_OUT, 4);
             iout_constantB = sdn.GetConstantValues(SDN.Parameter.I_OUT, 3);
@@ -918,8 +906,7 @@ namespace SDN_CALIBRATION1
 
             if (saveFileDialog.ShowDialog() == DialogResult.OK)
             {
-                String logFilename = "";
-                logFilename = saveFileDialog.FileName;
+                string logFilename = saveFileDialog.FileName;
                 try
                 {
                     if (File.Exists(logFilename))
@@ -1122,18 +1109,18 @@ namespace SDN_CALIBRATION1
             try
             {
                 byte[] cmdArray;
-                byte[] readValues;
+                byte[] rxBytes;
                 bool functionRetval;
 
                 // Command bytes 0 and 32 ask for a 16-byte read. The buffer given here is replaced
                 // by the out parameter.
                 cmdArray = new byte[] { 0, 32 };
-                readValues = new byte[255];
-                functionRetval = I2C.I2CWriteRead((byte)cmdArray.Length, cmdArray, 16, out readValues);
+                rxBytes = new byte[255];
+                functionRetval = I2C.I2CWriteRead((byte)cmdArray.Length, cmdArray, 16, out rxBytes);
 
                 // A failed write-read leaves the raw values as they were.
                 if (!functionRetval) return false;
-                sdn.UpdateRawValues(readValues);
+                sdn.UpdateRawValues(rxBytes);
                 // Rewind the sample slot so the next calibration point fills its own 8 samples.
                 sdn.UpdatedRaw();
                 return true;
