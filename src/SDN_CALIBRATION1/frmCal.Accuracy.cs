@@ -7,7 +7,7 @@ namespace SDN_CALIBRATION1
 {
     public partial class frmCal : Form
     {
-        private void cond8_MouseClick(object sender, MouseEventArgs e)
+        private void cond_MouseClick(object sender, MouseEventArgs e)
         {
             //select from condition 1-8
             clearTable();
@@ -145,7 +145,7 @@ namespace SDN_CALIBRATION1
             rawIin.Text = "";
             rawVout.Text = "";
             rawIout.Text = "";
-            // This resets the grey colour that accVoutAct_Leave applies, marking the fields as not
+            // This resets the grey colour that accAct_Leave applies, marking the fields as not
             // yet entered for the new condition.
             accVinAct.BackColor = System.Drawing.Color.White;
             accIinAct.BackColor = System.Drawing.Color.White;
@@ -177,15 +177,13 @@ namespace SDN_CALIBRATION1
 
         private void btnAccuracy_Click(object sender, EventArgs e)
         {
-            //btnAccuracy
             pnlMain.Hide();
             pnlCal.Hide();
             pnlAcc.Show();
         }
 
-        private void button5_Click(object sender, EventArgs e)
+        private void btnReturn_Click(object sender, EventArgs e)
         {
-            //btnReturn
             pnlAcc.Hide();
             pnlCal.Hide();
             pnlMain.Show();
@@ -227,7 +225,7 @@ namespace SDN_CALIBRATION1
                 }
                 TraceLogs("Read successful");
                 // This runs only after every pass succeeds, so a failed read leaves saveMessage
-                // and "value" unchanged, and the condition can be read again.
+                // and saveIndex unchanged, and the condition can be read again.
                 recordData();
                 MessageBox.Show("Proceed next condition", "Accuracy checking");
             }
@@ -240,7 +238,7 @@ namespace SDN_CALIBRATION1
         }
 
         /// <summary>
-        /// Appends this condition's 17 lines to saveMessage at the running offset "value". After
+        /// Appends this condition's 17 lines to saveMessage at the running offset saveIndex. After
         /// condition 8 the offset returns to 0 and Save is enabled. A condition recorded twice
         /// would shift every later block.
         /// </summary>
@@ -251,8 +249,8 @@ namespace SDN_CALIBRATION1
                 saveAccReading(condNum);
                 foreach (string str in shortMessage)
                 {
-                    saveMessage[value] = str;
-                    value++;
+                    saveMessage[saveIndex] = str;
+                    saveIndex++;
                 }
             }
             else
@@ -260,10 +258,10 @@ namespace SDN_CALIBRATION1
                 saveAccReading(condNum);
                 foreach (string str in shortMessage)
                 {
-                    saveMessage[value] = str;
-                    value++;
+                    saveMessage[saveIndex] = str;
+                    saveIndex++;
                 }
-                value = 0;
+                saveIndex = 0;
                 btnAccSave.Enabled = true;
             }
         }
@@ -328,7 +326,7 @@ namespace SDN_CALIBRATION1
             // 136 is 8 conditions times the 17 lines that saveAccReading produces for each, which
             // is the full log for one run.
             Array.Clear(saveMessage, 0, 136);
-            value = 0;
+            saveIndex = 0;
             condNum = 1;
         }
 
@@ -393,7 +391,7 @@ namespace SDN_CALIBRATION1
         /// <summary>
         /// This handler greys whichever TextBox it is attached to once focus leaves it.
         /// </summary>
-        private void accVoutAct_Leave(object sender, EventArgs e)
+        private void accAct_Leave(object sender, EventArgs e)
         {
             ((TextBox)sender).BackColor = System.Drawing.Color.DarkGray;
         }

@@ -17,7 +17,7 @@ namespace SDN_CALIBRATION1
         private int eep;
         private int condNum = 1;
         private int rdbk;
-        private int value;
+        private int saveIndex;
         private bool prmtr2;
         private bool prmtr3;
         private bool prmtr4;
@@ -611,7 +611,7 @@ namespace SDN_CALIBRATION1
         /// Control characters such as backspace always get through. The filter works on single keys
         /// only, so pasted text is not checked.
         /// </summary>
-        private void VinCal1_KeyPress(object sender, KeyPressEventArgs e)
+        private void calBox_KeyPress(object sender, KeyPressEventArgs e)
         {
             if(!char.IsControl(e.KeyChar)
                    &&!char.IsDigit(e.KeyChar)
@@ -985,7 +985,7 @@ namespace SDN_CALIBRATION1
             IoutLoad2.Text = "20";
         }
 
-        private void readEEP_Click_1(object sender, EventArgs e)
+        private void readEEP_Click(object sender, EventArgs e)
         {
             bool res = false;
             try

@@ -114,7 +114,7 @@ namespace SDN_CALIBRATION1.Tests
                 Assert.Equal(new[] { "-", "-" }, new[] { s.Text("setVin"), s.Text("setLoad") });
                 Assert.All(s.Get<string[]>("saveMessage"), Assert.Null);
 
-                s.Click("button5");
+                s.Click("btnReturn");
                 Assert.True(s.Get<Panel>("pnlMain").Visible);
                 Assert.False(s.Get<Panel>("pnlAcc").Visible);
             }
